@@ -69,5 +69,7 @@ public sealed class InstallState
     /// Keys are compared ignoring case to match Windows file names, so paths differing only in case
     /// map to one entry.
     /// </summary>
+    // Populate keeps the comparer when state.json is loaded.
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     [JsonPropertyName("files")] public Dictionary<string, StateEntry> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
