@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        await RunUpdateAsync(fullVerify: false);
+        await CountdownThenUpdateAsync();
     }
 
     /// <summary>Игра не установлена: предлагаем выбрать папку и установить.</summary>
@@ -310,10 +310,9 @@ public partial class MainWindow : Window
 
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         string pfx86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-        // Plain prefix test, so this also rejects any path that merely begins with the Program
-        // Files string.
-        if (dir.StartsWith(pf, StringComparison.OrdinalIgnoreCase) ||
-            dir.StartsWith(pfx86, StringComparison.OrdinalIgnoreCase))
+        // Program Files itself and folders inside it, not "C:\Program Files Games".
+        if ((dir + "\\").StartsWith(pf + "\\", StringComparison.OrdinalIgnoreCase) ||
+            (dir + "\\").StartsWith(pfx86 + "\\", StringComparison.OrdinalIgnoreCase))
         {
             MessageBox.Show(this,
                 "В Program Files нельзя записывать без прав администратора. Выберите другую папку, например на диске D:.",

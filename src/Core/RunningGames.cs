@@ -108,8 +108,7 @@ public sealed class Settings
             url = Assembly.GetExecutingAssembly().GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(static a => a.Key == "BaseUrl")?.Value;
         }
-        // Only null is replaced here, so a whitespace-only BaseUrl in the metadata is kept.
-        url ??= "http://127.0.0.1:8080/"; // built-in default
+        if (string.IsNullOrWhiteSpace(url)) url = "http://127.0.0.1:8080/"; // built-in default
         return url.EndsWith('/') ? url : url + "/";
     }
 }
