@@ -134,6 +134,8 @@ public partial class MainWindow : Window
 
         // exe не занят: проверяем запущенные процессы игры
         string root = Path.GetFullPath(InstallDir).TrimEnd('\\') + "\\";
+        // Every process is disposed, so a match does not end the loop early.
+        bool running = false;
         foreach (var proc in System.Diagnostics.Process.GetProcessesByName("Game"))
         {
             try
@@ -141,12 +143,12 @@ public partial class MainWindow : Window
                 string? exe = proc.MainModule?.FileName;
                 // A process whose path cannot be read is counted as running, so the update is
                 // skipped rather than overwriting files in use.
-                if (exe == null || exe.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return true;
+                if (exe == null || exe.StartsWith(root, StringComparison.OrdinalIgnoreCase)) running = true;
             }
-            catch { return true; }
+            catch { running = true; }
             finally { proc.Dispose(); }
         }
-        return false;
+        return running;
     }
 
     private async Task RunUpdateAsync(bool fullVerify)
@@ -201,6 +203,7 @@ public partial class MainWindow : Window
 
             if (!HasEnoughSpace(_manifest)) return;
 
+            _fileTick = 0; // новый прогон: OnProgress сбросит базу скорости и полосу
             var progress = new Progress<UpdateProgress>(OnProgress);
             // Sync runs off the UI thread; progress is posted back through Progress<T>, which
             // captured the UI context when it was created here.
@@ -513,8 +516,8 @@ public partial class MainWindow : Window
 
                 // Скорость обработки файлов: скользящее среднее (устойчивее мгновенной)
                 long now = Environment.TickCount64;
-                // A drop in files done means a new sync run, so the rate baseline and the
-                // monotonic bar are reset.
+                // A new sync run (tick cleared in RunUpdateAsync) or a drop in files done resets
+                // the rate baseline and the monotonic bar.
                 if (_fileTick == 0 || p.FilesDone < _fileCount)
                 {
                     _lastPct = 0;
