@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     {
         _awaitInstall = true;
         SetStatus("Готово к установке", "Проверьте папку установки (кнопка слева внизу) и нажмите «Установить»");
-        SetProgress(0, "");
+        SetProgress(0);
         PlayButton.Content = "УСТАНОВИТЬ";
         PlayButton.IsEnabled = true;
         VerifyButton.IsEnabled = false;
@@ -572,7 +572,7 @@ public partial class MainWindow : Window
         StatusText.Foreground = (Brush)FindResource("TextBrush");
     }
 
-    private void SetProgress(double percent, string? _unused = null)
+    private void SetProgress(double percent)
     {
         // The percent label is hidden at or below 0.5, so an empty bar shows no "0%".
         percent = Math.Clamp(percent, 0, 100);
