@@ -434,8 +434,8 @@ public partial class MainWindow : Window
     {
         // The ticket URL is baked into the assembly metadata; with none set, no ticket is
         // requested.
-        string? url = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+        string? url = Assembly.GetExecutingAssembly()
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(a => a.Key == "TicketUrl")?.Value;
         if (string.IsNullOrWhiteSpace(url)) return null;
         try
